@@ -36,7 +36,7 @@ namespace CalneRenCLI
                 // The mode is checked before arguments are parsed, so even --help is refused when
                 // the mode is not accepted.
                 Configuration configuration = model.GetStartupConfiguration();
-                if (configuration is not Configuration.FACTORY and not Configuration.FIELD)
+                if (configuration is not Configuration.Factory and not Configuration.Internal)
                 {
                     return Fail($"only available in Factory mode, and CalneRen is in " +
                         $"{configuration.GetDescription()} mode. Switch to Factory on its Permissions page.");
@@ -80,7 +80,7 @@ namespace CalneRenCLI
                 {
                     /* Flash the device using the SEGGER */
                     Console.WriteLine($"Programming the {request.Board.GetDescription()} board with the SEGGER programmer");
-                    model.ATMELFlashBootloader(board: request.Board);
+                    model.ATMELFlashBootloader(hardwareID: request.Board);
                     Console.WriteLine("Programming complete");
                     return SuccessExitCode;
                 }
@@ -89,7 +89,7 @@ namespace CalneRenCLI
                 {
                     /* Erase the device using the SEGGER */
                     Console.WriteLine($"Erasing the {request.Board.GetDescription()} board with the SEGGER programmer");
-                    model.ATMELEraseChip(board: request.Board);
+                    model.ATMELEraseChip(hardwareID: request.Board);
                     Console.WriteLine("Erase complete");
                     return SuccessExitCode;
                 }

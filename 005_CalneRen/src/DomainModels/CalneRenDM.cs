@@ -5,7 +5,6 @@ using JaltaRel;
 using CalneRen.Definitions.BinariesManifest;
 using CalneRen.DomainModels.Interfaces;
 using CalneRen.Infrastructure.Services;
-using CalneRen.Infrastructure.Services.CustomConfiguration;
 using CalneRen.Infrastructure.Services.MultiLayer;
 using CalneRen.Models;
 using ProtocolsLibrary.MIDALOR;

@@ -1,0 +1,8 @@
+namespace ProtocolsLibrary.MIDALOR
+{
+    public enum BootloaderModelID : byte
+    {
+        Undefined = 0,
+        Standard
+    }
+}

@@ -1,0 +1,8 @@
+namespace ProtocolsLibrary.MIDALOR
+{
+    public enum ModelID : byte
+    {
+        Undefined = 0,
+        Standard
+    }
+}
