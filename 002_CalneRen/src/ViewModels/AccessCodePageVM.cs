@@ -91,7 +91,7 @@ namespace CalneRen.ViewModels
 
 			// The unlocked level is only added after IsValid passes, so an invalid code never
 			// changes permissions.
-			_permissionsDM.InsertConfiguration(accessCode.GetAccessLevel());
+			_permissionsDM.InsertConfiguration((Models.Configuration)accessCode.GetAccessLevel());
 			MessageBox.Show("Successfully Imported Access Code");
 		}
 

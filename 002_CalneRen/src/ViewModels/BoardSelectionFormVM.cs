@@ -38,7 +38,7 @@ namespace CalneRen.ViewModels
 			this.OKCommand = new RelayCommand(
 				_ => ExecuteOk());
 
-			// Enum.GetValues includes HardwareID.Selection, so that placeholder also appears in
+			// Enum.GetValues includes HardwareID.UNKNOWN, so that placeholder also appears in
 			// the list and is rejected by validation.
 			this.BoardVMs = new ObservableCollection<BoardSubVM>(
 				Enum.GetValues<HardwareID>().Select(hardwareID => new BoardSubVM(hardwareID))
@@ -62,8 +62,8 @@ namespace CalneRen.ViewModels
 				return;
 			}
 
-			// HardwareID.Selection is a placeholder and not a valid choice.
-			if (SelectedBoardVM.GetModel() == HardwareID.Selection)
+			// HardwareID.UNKNOWN is a placeholder and not a valid choice.
+			if (SelectedBoardVM.GetModel() == HardwareID.UNKNOWN)
 			{
 				this.AddError(nameof(this.SelectedBoardVM), "Cannot choose selected board");
 				return;
@@ -78,9 +78,9 @@ namespace CalneRen.ViewModels
 
 		public HardwareID GetValue()
 		{
-			// With nothing selected, returns HardwareID.Selection so callers can detect that no
+			// With nothing selected, returns HardwareID.UNKNOWN so callers can detect that no
 			// board was chosen.
-			return this.SelectedBoardVM?.GetModel() ?? HardwareID.Selection;
+			return this.SelectedBoardVM?.GetModel() ?? HardwareID.UNKNOWN;
 		}
 	}
 

@@ -345,8 +345,8 @@ public class CalneRenVM : BaseVM
         // The callbacks would otherwise keep calling into this instance.
         this._usbActionGUIDs = new()
         {
-            SerialOperations.RegisterSerialEvent(SerialEventType.SerialAdded, SetConnectionData),
-            SerialOperations.RegisterSerialEvent(SerialEventType.SerialRemoved, SetConnectionData)
+            SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, SetConnectionData),
+            SerialOperations.RegisterSerialEvent(SerialEventType.DeviceDisconnected, SetConnectionData)
         };
 
         // The Source check ignores theme events from other preference instances.
@@ -452,9 +452,9 @@ public class CalneRenVM : BaseVM
         {
             IsOperationInProgress = true;
 
-            // Enterprise builds must confirm the flash warning first. Returning from inside the
+            // Release builds must confirm the flash warning first. Returning from inside the
             // try still runs the finally block, so the in-progress flag is cleared on cancel.
-            if (ConfigurationMode == Models.Configuration.Enterprise)
+            if (ConfigurationMode == Models.Configuration.Release)
             {
                 if (_viewService.ShowView(new FlashWarningFormVM(), true) == false)
                 {
@@ -529,7 +529,7 @@ public class CalneRenVM : BaseVM
             // reports an error without prompting.
             FirmwareBinaryDefinition model = await _model.GetLatestFirmware();
 
-            if (ConfigurationMode == Models.Configuration.Enterprise)
+            if (ConfigurationMode == Models.Configuration.Release)
             {
                 if (_viewService.ShowView(new FlashWarningFormVM(), true) == false)
                 {
@@ -563,7 +563,7 @@ public class CalneRenVM : BaseVM
         {
             IsOperationInProgress = true;
 
-            if (ConfigurationMode == Models.Configuration.Enterprise)
+            if (ConfigurationMode == Models.Configuration.Release)
             {
                 if (_viewService.ShowView(new FlashWarningFormVM(), true) == false)
                 {
@@ -633,7 +633,7 @@ public class CalneRenVM : BaseVM
 
             BootloaderBinaryDefinition firmware = await _model.GetLatestBootloader();
 
-            if (ConfigurationMode == Models.Configuration.Enterprise)
+            if (ConfigurationMode == Models.Configuration.Release)
             {
                 if (_viewService.ShowView(new FlashWarningFormVM(), true) == false)
                 {
@@ -717,7 +717,7 @@ public class CalneRenVM : BaseVM
     }
 
     /// <summary>
-    /// Selecting Undefined means the user cancelled, and nothing is flashed.
+    /// Selecting UNKNOWN means the user cancelled, and nothing is flashed.
     /// </summary>
     void ProgramBoard()
     {
@@ -733,7 +733,7 @@ public class CalneRenVM : BaseVM
 
             BoardSelectionFormVM vm = new();
             HardwareID result = _viewService.ShowView(vm, true);
-            if (result != HardwareID.Undefined)
+            if (result != HardwareID.UNKNOWN)
             {
                 _model.ATMELFlashBootloader(result);
             }
@@ -763,7 +763,7 @@ public class CalneRenVM : BaseVM
 
             BoardSelectionFormVM vm = new();
             HardwareID result = _viewService.ShowView(vm, true);
-            if (result != HardwareID.Undefined)
+            if (result != HardwareID.UNKNOWN)
             {
                 _model.ATMELFlashBootloader(result);
                 // Waits 10000 ms (10 s) after flashing the bootloader before writing firmware.
@@ -809,7 +809,7 @@ public class CalneRenVM : BaseVM
             }
             else
             {
-                // Cancelling the board selection returns Undefined. That path ends up in the error
+                // Cancelling the board selection returns UNKNOWN. That path ends up in the error
                 // page with this message, not as a silent cancel.
                 throw new Exception("Cannot program hardware type " + result.GetDescription());
             }
@@ -827,7 +827,7 @@ public class CalneRenVM : BaseVM
     }
 
     /// <summary>
-    /// The selection form returns Undefined on cancel, and then no erase happens.
+    /// The selection form returns UNKNOWN on cancel, and then no erase happens.
     /// </summary>
     void EraseChip()
     {
@@ -837,7 +837,7 @@ public class CalneRenVM : BaseVM
 
             BoardSelectionFormVM vm = new();
             HardwareID result = _viewService.ShowView(vm, true);
-            if (result != HardwareID.Undefined)
+            if (result != HardwareID.UNKNOWN)
             {
                 _model.ATMELEraseChip(result);
             }

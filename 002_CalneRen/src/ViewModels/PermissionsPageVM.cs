@@ -152,7 +152,7 @@ public class PermissionsPageVM : BaseVM
             var access = new AccessToken(accessToken);
             if (access.IsValid())
             {
-                _permissionsDM.InsertConfiguration(access.GetAccessLevel());
+                _permissionsDM.InsertConfiguration((Configuration)access.GetAccessLevel());
             }
         }
     }
