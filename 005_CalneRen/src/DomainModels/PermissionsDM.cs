@@ -59,6 +59,9 @@ public class PermissionsDM
         _domainEventService = domainEventPublisher;
         _validConfigurations = new();
         _updatePreferredConfiguration = updatePreferredConfiguration;
+        // Throws if the assembly has no configuration attribute or its name doesn't match a
+        // Configuration member.
+        OriginalBuildType = Enum.Parse<Configuration>(Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? string.Empty);
         foreach (var configValue in Enum.GetValues<Configuration>())
         {
             if (_licensingService.ValidAccessExists((Configuration)configValue) || configValue >= OriginalBuildType)
@@ -66,9 +69,6 @@ public class PermissionsDM
         }
 
         _buildType = Configuration.Debug;
-        // Throws if the assembly has no configuration attribute or its name doesn't match a
-        // Configuration member.
-        OriginalBuildType = Enum.Parse<Configuration>(Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? string.Empty);
         // Goes through the setter, so the licence check and the build-type event run during
         // construction.
         BuildType = OriginalBuildType;
