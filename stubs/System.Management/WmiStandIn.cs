@@ -118,7 +118,11 @@ namespace System.Management
     {
         public WqlEventQuery? Query { get; set; }
 
-        public event EventArrivedEventHandler? EventArrived;
+        public event EventArrivedEventHandler? EventArrived
+        {
+            add { }
+            remove { }
+        }
 
         public void Start()
         {
