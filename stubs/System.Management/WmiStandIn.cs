@@ -1,7 +1,8 @@
 // Stand-in for System.Management (WMI, a Windows service) off Windows. Queries of
 // Win32_SerialPort and Win32_PnPEntity answer from the environment variable WMI_SERIAL_PORTS:
-// entries "PNPDeviceID=DeviceID" separated by ';' (unset: no devices). The event watcher
-// raises nothing.
+// entries "PNPDeviceID=DeviceID" separated by ';' (unset: no devices). The event watcher looks at
+// those entries a few times a second and raises a Win32_DeviceChangeEvent (EventType 2) when a
+// DeviceID path appears and one (EventType 3) when it goes.
 namespace System.Management
 {
     public class ManagementScope
@@ -87,7 +88,9 @@ namespace System.Management
         /// <summary>
         /// One object per WMI_SERIAL_PORTS entry, for either class queried.
         /// </summary>
-        public ManagementObjectCollection Get()
+        public ManagementObjectCollection Get() => ReadSerialPorts();
+
+        internal static ManagementObjectCollection ReadSerialPorts()
         {
             var devices = new ManagementObjectCollection();
             string entries = Environment.GetEnvironmentVariable("WMI_SERIAL_PORTS") ?? string.Empty;
@@ -106,30 +109,78 @@ namespace System.Management
 
     public class EventArrivedEventArgs : EventArgs
     {
-        public ManagementBaseObject NewEvent { get; } = new(new Dictionary<string, object?>());
+        public ManagementBaseObject NewEvent { get; }
+
+        internal EventArrivedEventArgs(ushort eventType)
+        {
+            NewEvent = new(new Dictionary<string, object?> { ["EventType"] = eventType });
+        }
     }
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
     /// <summary>
-    /// No device-change events exist off Windows, so nothing is ever raised.
+    /// Answers the device-change query: after Start, it reads WMI_SERIAL_PORTS afresh at each look
+    /// and raises EventType 2 for each DeviceID path that exists now and did not at the last look,
+    /// and 3 for each that no longer exists.
     /// </summary>
     public class ManagementEventWatcher
     {
+        private const int LookIntervalMilliseconds = 250;
+        private const ushort DeviceArrival = 2;
+        private const ushort DeviceRemoval = 3;
+
+        private readonly object _lookLock = new();
+        private Timer? _lookTimer;
+        private HashSet<string> _presentDevices = [];
+
         public WqlEventQuery? Query { get; set; }
 
-        public event EventArrivedEventHandler? EventArrived
-        {
-            add { }
-            remove { }
-        }
+        public event EventArrivedEventHandler? EventArrived;
 
         public void Start()
         {
+            lock (_lookLock)
+            {
+                _presentDevices = PresentDevices();
+                _lookTimer = new Timer(_ => Look(), null, LookIntervalMilliseconds, LookIntervalMilliseconds);
+            }
         }
 
         public void Stop()
         {
+            lock (_lookLock)
+            {
+                _lookTimer?.Dispose();
+                _lookTimer = null;
+            }
         }
+
+        private void Look()
+        {
+            lock (_lookLock)
+            {
+                if (_lookTimer is null)
+                {
+                    return;
+                }
+                HashSet<string> present = PresentDevices();
+                foreach (string device in present.Except(_presentDevices))
+                {
+                    EventArrived?.Invoke(this, new EventArrivedEventArgs(DeviceArrival));
+                }
+                foreach (string device in _presentDevices.Except(present))
+                {
+                    EventArrived?.Invoke(this, new EventArrivedEventArgs(DeviceRemoval));
+                }
+                _presentDevices = present;
+            }
+        }
+
+        private static HashSet<string> PresentDevices() =>
+            ManagementObjectSearcher.ReadSerialPorts()
+                .Select(device => (string)device["DeviceID"]!)
+                .Where(path => path.Length > 0 && File.Exists(path))
+                .ToHashSet();
     }
 }

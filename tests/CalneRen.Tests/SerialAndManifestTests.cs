@@ -1,4 +1,5 @@
 using CalneRen.Definitions.BinariesManifest;
+using MIDALORDevice;
 using SerialLibrary;
 
 namespace CalneRen.Tests
@@ -17,6 +18,34 @@ namespace CalneRen.Tests
             await Assert.ThrowsAsync<TimeoutException>(() => SerialOperations.RunIO<int>(() => throw new TimeoutException(), port: null));
 
             Assert.Equal(1, SerialOperations.IOSemaphore.CurrentCount);
+        }
+
+        [Fact]
+        public async Task Plugging_in_and_pulling_out_a_controller_runs_the_connected_then_the_disconnected_callbacks()
+        {
+            var connected = new TaskCompletionSource();
+            var disconnected = new TaskCompletionSource();
+            Guid connectedGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, () => Task.FromResult(connected.TrySetResult()));
+            Guid disconnectedGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceDisconnected, () => Task.FromResult(disconnected.TrySetResult()));
+            ControllerBoard? board = new();
+            try
+            {
+                board.Start();
+                Environment.SetEnvironmentVariable("WMI_SERIAL_PORTS", board.WmiSerialPortsEntry);
+                await connected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.False(disconnected.Task.IsCompleted);
+
+                board.Dispose();
+                board = null;
+                await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+            finally
+            {
+                board?.Dispose();
+                Environment.SetEnvironmentVariable("WMI_SERIAL_PORTS", null);
+                SerialOperations.UnregisterSerialEvent(connectedGuid);
+                SerialOperations.UnregisterSerialEvent(disconnectedGuid);
+            }
         }
 
         [Fact]
