@@ -143,8 +143,8 @@ namespace SerialLibrary
                 ReturnImmediately = false
             };
 
-            var portSearcher = new ManagementObjectSearcher(win32Scope, wmiQuery, enumerationOptions);
-            var matchingPorts = portSearcher.Get();
+            using var portSearcher = new ManagementObjectSearcher(win32Scope, wmiQuery, enumerationOptions);
+            using var matchingPorts = portSearcher.Get();
 
             foreach (var port in matchingPorts)
             {
@@ -188,8 +188,9 @@ namespace SerialLibrary
                 ReturnImmediately = false
             };
 
-            var portSearcher = new ManagementObjectSearcher(win32Scope, wmiQuery, enumerationOptions);
-            var matchingPorts = portSearcher.Get().Cast<ManagementObject>();
+            using var portSearcher = new ManagementObjectSearcher(win32Scope, wmiQuery, enumerationOptions);
+            using var searchResults = portSearcher.Get();
+            var matchingPorts = searchResults.Cast<ManagementObject>();
 
             foreach (var port in matchingPorts)
             {
@@ -353,12 +354,14 @@ namespace SerialLibrary
             if (eventType == SerialEventType.DeviceDisconnected)
             {
                 guid = Guid.NewGuid();
-                _disconnectedActionsByGuid.Add(guid, deviceEvent);
+                lock (_disconnectedActionsByGuid)
+                    _disconnectedActionsByGuid.Add(guid, deviceEvent);
             }
             else if (eventType == SerialEventType.DeviceConnected)
             {
                 guid = Guid.NewGuid();
-                _connectedActionsByGuid.Add(guid, deviceEvent);
+                lock (_connectedActionsByGuid)
+                    _connectedActionsByGuid.Add(guid, deviceEvent);
             }
 
             return guid;
@@ -372,11 +375,12 @@ namespace SerialLibrary
             lock (_disconnectedActionsByGuid)
                 _disconnectedActionsByGuid.Remove(guid);
 
-            // Once nothing is registered, the watcher is stopped and dropped, and the next
-            // registration starts a fresh one.
+            // Once nothing is registered, the watcher is stopped, disposed and dropped, and the
+            // next registration starts a fresh one.
             if (_connectedActionsByGuid.Count == 0 && _disconnectedActionsByGuid.Count == 0)
             {
                 _usbEventWatcher?.Stop();
+                _usbEventWatcher?.Dispose();
                 _usbEventWatcher = null;
             }
         }
@@ -399,7 +403,13 @@ namespace SerialLibrary
                     {
                         _lastProcessedEvent = SerialEventType.DeviceDisconnected;
 
-                        foreach (var disconnectedEvent in _disconnectedActionsByGuid.Values)
+                        // Callbacks run from a copy taken under the table's lock, so a callback
+                        // may register or unregister while they run.
+                        List<Func<Task>> disconnectedEvents;
+                        lock (_disconnectedActionsByGuid)
+                            disconnectedEvents = [.. _disconnectedActionsByGuid.Values];
+
+                        foreach (var disconnectedEvent in disconnectedEvents)
                         {
                             // Callbacks run one after another, and an exception stops the
                             // callbacks after it.
@@ -410,7 +420,11 @@ namespace SerialLibrary
                     {
                         _lastProcessedEvent = SerialEventType.DeviceConnected;
 
-                        foreach (var connectedEvent in _connectedActionsByGuid.Values)
+                        List<Func<Task>> connectedEvents;
+                        lock (_connectedActionsByGuid)
+                            connectedEvents = [.. _connectedActionsByGuid.Values];
+
+                        foreach (var connectedEvent in connectedEvents)
                         {
                             await connectedEvent();
                         }

@@ -75,11 +75,14 @@ namespace System.Management
         public PropertyData this[string propertyName] => new(_properties[propertyName]);
     }
 
-    public class ManagementObjectCollection : List<ManagementBaseObject>
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query, EnumerationOptions options)
         {
@@ -89,6 +92,10 @@ namespace System.Management
         /// One object per WMI_SERIAL_PORTS entry, for either class queried.
         /// </summary>
         public ManagementObjectCollection Get() => ReadSerialPorts();
+
+        public void Dispose()
+        {
+        }
 
         internal static ManagementObjectCollection ReadSerialPorts()
         {
@@ -124,7 +131,7 @@ namespace System.Management
     /// and raises EventType 2 for each DeviceID path that exists now and did not at the last look,
     /// and 3 for each that no longer exists.
     /// </summary>
-    public class ManagementEventWatcher
+    public class ManagementEventWatcher : IDisposable
     {
         private const int LookIntervalMilliseconds = 250;
         private const ushort DeviceArrival = 2;
@@ -155,6 +162,8 @@ namespace System.Management
                 _lookTimer = null;
             }
         }
+
+        public void Dispose() => Stop();
 
         private void Look()
         {

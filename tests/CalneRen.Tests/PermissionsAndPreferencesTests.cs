@@ -105,6 +105,8 @@ namespace CalneRen.Tests
         {
             var events = new DomainEventService();
             var received = new List<IDomainEvent>();
+            IDisposable? selfRemoving = null;
+            selfRemoving = events.Register<AppModeUpdateDE>(_ => selfRemoving!.Dispose());
             IDisposable subscription = events.Register<AppModeUpdateDE>(received.Add);
             var modeUpdate = new AppModeUpdateDE(new PreferencesDM(), Mode.Dark, Mode.Light);
 

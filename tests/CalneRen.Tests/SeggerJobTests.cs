@@ -21,10 +21,10 @@ namespace CalneRen.Tests
             Assert.Equal([
                 "AtmelAPI: Probe ATSAME54P19A: not connected",
                 "AtmelAPI: Probe ATSAME54P20A: connected",
-                $"AtmelAPI: ProgramFuses chip=ATSAME54P20A file={Files("Fuses/SetAuxiliaryBoardFusesToProgram.hex")} address=804000",
+                $"AtmelAPI: ProgramFuses chip=ATSAME54P20A file={Files("Fuses/SetMainBoardFusesToProgram.hex")} address=804000",
                 "AtmelAPI: EraseChip chip=ATSAME54P20A file=- address=-",
                 $"AtmelAPI: FlashBinary chip=ATSAME54P20A file={Files("Binaries/Bootloaders/UpstreamWheelControllerH_Bootloader_1.0.bin")} address=0",
-                $"AtmelAPI: ProgramFuses chip=ATSAME54P20A file={Files("Fuses/SetAuxiliaryBoardFusesComplete.hex")} address=804000"],
+                $"AtmelAPI: ProgramFuses chip=ATSAME54P20A file={Files("Fuses/SetMainBoardFusesComplete.hex")} address=804000"],
                 result.Error.TrimEnd().Split('\n'));
         }
 

@@ -25,6 +25,10 @@ namespace CalneRen.Tests
         {
             var connected = new TaskCompletionSource();
             var disconnected = new TaskCompletionSource();
+            // A callback that registers another while the callbacks run leaves the later ones running.
+            Guid registeredGuid = Guid.Empty;
+            Guid registeringGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, () =>
+                Task.FromResult(registeredGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, () => Task.CompletedTask)));
             Guid connectedGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, () => Task.FromResult(connected.TrySetResult()));
             Guid disconnectedGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceDisconnected, () => Task.FromResult(disconnected.TrySetResult()));
             ControllerBoard? board = new();
@@ -43,6 +47,8 @@ namespace CalneRen.Tests
             {
                 board?.Dispose();
                 Environment.SetEnvironmentVariable("WMI_SERIAL_PORTS", null);
+                SerialOperations.UnregisterSerialEvent(registeringGuid);
+                SerialOperations.UnregisterSerialEvent(registeredGuid);
                 SerialOperations.UnregisterSerialEvent(connectedGuid);
                 SerialOperations.UnregisterSerialEvent(disconnectedGuid);
             }

@@ -106,9 +106,13 @@ namespace CalneRen.Tests
         }
 
         [Fact]
-        public void Usb_bootloader_without_a_path_flashes_the_newest_manifest_bootloader_over_protocol_3()
+        public void Over_protocol_3_a_firmware_write_fails_and_usb_bootloader_without_a_path_flashes_the_newest_manifest_bootloader()
         {
             StartBoard(protocolVersion: 3);
+            var firmwareResult = Cli.BehindGate("--usb", "firmware");
+            Assert.Equal(1, firmwareResult.ExitCode);
+            Assert.EndsWith("CalneRenCLI: Firmware cannot be written over protocol version 3\n", firmwareResult.Output);
+
             var result = Cli.BehindGate("--usb", "bootloader");
 
             byte[] bootloader = File.ReadAllBytes(Bundled("Bootloaders", "Phroster_Bootloader_1.0.bin"));

@@ -116,7 +116,7 @@ public class PreferencesDM
     /// </summary>
     public bool IsDarkMode()
     {
-        RegistryKey? key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize");
+        using RegistryKey? key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize");
         return CurrentMode == Mode.Dark || (CurrentMode == Mode.Device && (int?)key?.GetValue("AppsUseLightTheme") == 0);
     }
 

@@ -91,8 +91,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         throw new Exception("Protocol version could not be read");
                     #endregion
                     #region Version 2
-                    // Any version other than 2 or 3 does not throw, so the method still returns
-                    // true with only ProtocolVersion updated.
+                    // Any version other than 2 or 3 throws, so the method returns false.
                     if (ProtocolVersion == 2)
                     {
                         var identificationPacket = new MIDALORVersion2.Packet
@@ -149,6 +148,8 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         else
                             throw new Exception("Full packet not received or no packet at all");
                     }
+                    else
+                        throw new Exception($"Protocol version {ProtocolVersion} is not supported");
                     #endregion
                     return true;
                 }, Port, isBlocking);

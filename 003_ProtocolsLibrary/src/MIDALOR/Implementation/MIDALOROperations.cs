@@ -156,7 +156,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     attemptsLeft--;
                 } while (attemptsLeft > 0 && reconnectConnection.RunningBinaryType != BinaryType.FirmwareAppCode && reconnectConnection.RunningBinaryType != BinaryType.DemoFirmwareAppCode);
 
-                if (attemptsLeft == 0)
+                if (reconnectConnection.RunningBinaryType != BinaryType.FirmwareAppCode && reconnectConnection.RunningBinaryType != BinaryType.DemoFirmwareAppCode)
                 {
                     throw new TimeoutException("Firmware reboot took to long to respond");
                 }
@@ -224,7 +224,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     attemptsLeft--;
                 } while (attemptsLeft > 0 && reconnectConnection.RunningBinaryType != BinaryType.Bootloader);
 
-                if (attemptsLeft == 0)
+                if (reconnectConnection.RunningBinaryType != BinaryType.Bootloader)
                 {
                     throw new TimeoutException("Bootloader reboot took to long to respond");
                 }
@@ -238,11 +238,16 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
         /// <summary>
         /// Writes the application image starting at flash address 65536. The sequence is header,
         /// erase, 48-byte chunks, then a verify step comparing the controller's CRC with the local
-        /// CRC of the whole image.
+        /// CRC of the whole image. Only protocol version 2 can write firmware; any other version
+        /// throws.
         /// </summary>
         private async Task InternalWriteFirmware(IEnumerable<byte> firmwareBytes, ProgressReporter progressReporter)
         {
             MIDALORConnection connection = await InternalCreateConnection();
+            if (!connection.IsValid)
+            {
+                throw new Exception("Could not establish a connection");
+            }
             await SerialOperations.RunIO(async () =>
             {
                 byte[] binaryBytes = firmwareBytes.ToArray();
@@ -406,6 +411,10 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     {
                         throw new Exception("Controller firmware CRC did not match firmware flashed CRC");
                     }
+                }
+                else
+                {
+                    throw new Exception($"Firmware cannot be written over protocol version {connection.ProtocolVersion}");
                 }
             }, connection.Port);
         }

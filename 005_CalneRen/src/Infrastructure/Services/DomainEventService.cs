@@ -49,7 +49,7 @@ public sealed class DomainEventService : IDomainEventService, IDomainEventPublis
 
     /// <summary>
     /// Matches the exact runtime type only. Handlers registered for a base type or an interface are
-    /// not called.
+    /// not called. The handlers run from a copy, so a handler may register or unsubscribe.
     /// </summary>
     public void Raise(IDomainEvent domainEvent)
     {
@@ -57,7 +57,7 @@ public sealed class DomainEventService : IDomainEventService, IDomainEventPublis
 
         if (_handlers.TryGetValue(domainEventType, out var list))
         {
-            foreach (var handler in list)
+            foreach (var handler in list.ToList())
                 handler(domainEvent);
         }
     }
