@@ -375,8 +375,8 @@ namespace SerialLibrary
             lock (_disconnectedActionsByGuid)
                 _disconnectedActionsByGuid.Remove(guid);
 
-            // Once nothing is registered, the watcher is stopped, disposed and dropped, and the
-            // next registration starts a fresh one.
+            // Once nothing is registered, the watcher is stopped and dropped, and the next
+            // registration starts a fresh one.
             if (_connectedActionsByGuid.Count == 0 && _disconnectedActionsByGuid.Count == 0)
             {
                 _usbEventWatcher?.Stop();

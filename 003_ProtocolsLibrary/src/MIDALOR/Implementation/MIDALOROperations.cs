@@ -238,8 +238,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
         /// <summary>
         /// Writes the application image starting at flash address 65536. The sequence is header,
         /// erase, 48-byte chunks, then a verify step comparing the controller's CRC with the local
-        /// CRC of the whole image. Only protocol version 2 can write firmware; any other version
-        /// throws.
+        /// CRC of the whole image.
         /// </summary>
         private async Task InternalWriteFirmware(IEnumerable<byte> firmwareBytes, ProgressReporter progressReporter)
         {

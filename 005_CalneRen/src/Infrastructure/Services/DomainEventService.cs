@@ -49,7 +49,7 @@ public sealed class DomainEventService : IDomainEventService, IDomainEventPublis
 
     /// <summary>
     /// Matches the exact runtime type only. Handlers registered for a base type or an interface are
-    /// not called. The handlers run from a copy, so a handler may register or unsubscribe.
+    /// not called.
     /// </summary>
     public void Raise(IDomainEvent domainEvent)
     {
