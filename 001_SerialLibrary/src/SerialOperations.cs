@@ -300,7 +300,7 @@ namespace SerialLibrary
                 }
             });
 
-            return completeBuffer.ToStrucure<T>();
+            return completeBuffer.ToStructure<T>();
         }
 
         public static async Task Send(ISerialPort port, byte[] packetData, int millisecondsTimeout = 0)

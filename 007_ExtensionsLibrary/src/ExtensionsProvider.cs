@@ -19,7 +19,7 @@ namespace ExtensionsLibrary
         /// <summary>
         /// Marshals the first bytes of the sequence into a struct; missing bytes read as zero.
         /// </summary>
-        public static T ToStrucure<T>(this IEnumerable<byte> bytes) where T : struct
+        public static T ToStructure<T>(this IEnumerable<byte> bytes) where T : struct
         {
             byte[] buffer = new byte[Marshal.SizeOf<T>()];
             bytes.Take(buffer.Length).ToArray().CopyTo(buffer, 0);

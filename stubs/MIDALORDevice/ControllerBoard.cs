@@ -103,7 +103,7 @@ namespace MIDALORDevice
                 return;
             }
             // Version 3 lays its packets and headers out as version 2 does.
-            var received = packet.ToStrucure<MIDALORVersion2.Packet>();
+            var received = packet.ToStructure<MIDALORVersion2.Packet>();
             switch (received.PacketType)
             {
                 case PacketType.IDRequestPacket:
@@ -116,12 +116,12 @@ namespace MIDALORDevice
                     RunningBinaryType = BinaryType.Bootloader;
                     break;
                 case PacketType.WriteAppDef:
-                    var firmwareHeader = received.Data.ToStrucure<MIDALORVersion2.FirmwareHeader>();
+                    var firmwareHeader = received.Data.ToStructure<MIDALORVersion2.FirmwareHeader>();
                     BeginImage("firmware", firmwareHeader.AppFirmwareFlashAddress, firmwareHeader.AppFirmwareSize);
                     Send(packet);
                     break;
                 case PacketType.WriteBootloaderDef:
-                    var bootloaderHeader = received.Data.ToStrucure<MIDALORVersion2.BootloaderHeader>();
+                    var bootloaderHeader = received.Data.ToStructure<MIDALORVersion2.BootloaderHeader>();
                     BeginImage("bootloader", bootloaderHeader.BootloaderFlashAddress, bootloaderHeader.BootloaderSize);
                     Send(packet);
                     break;

@@ -103,7 +103,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         var idPacket = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(Port, identificationPacket.ToBytes(), PacketTimeout);
 
-                        var IDResponse = idPacket.Data.ToStrucure<MIDALORVersion2.IDResponse>();
+                        var IDResponse = idPacket.Data.ToStructure<MIDALORVersion2.IDResponse>();
 
                         if (temp.Length == 64)
                         {
@@ -135,7 +135,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (temp.Length == 64)
                         {
-                            var IDResponse = idPacket.Data.ToStrucure<MIDALORVersion3.IDResponse>();
+                            var IDResponse = idPacket.Data.ToStructure<MIDALORVersion3.IDResponse>();
                             ModelFullName = IDResponse.ModelIDString.ToNullTerminatedString();
                             FirmwareVersion = (IDResponse.AppModelMajorVersion, IDResponse.AppModelMinorVersion);
                             FirmwareHardwareID = IDResponse.AppFirmwareHardwareID;

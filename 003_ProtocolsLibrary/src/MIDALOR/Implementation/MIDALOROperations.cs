@@ -400,7 +400,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     // The verify reply's Data is read as a VerifyBootloaderResponse, whose CalcCRC
                     // is compared to the local image CRC.
-                    MIDALORVersion2.VerifyBootloaderResponse verificationResponse = verifyResponse.Data.ToStrucure<MIDALORVersion2.VerifyBootloaderResponse>();
+                    MIDALORVersion2.VerifyBootloaderResponse verificationResponse = verifyResponse.Data.ToStructure<MIDALORVersion2.VerifyBootloaderResponse>();
 
                     if (verificationResponse.CalcCRC == binaryCRC)
                     {
@@ -575,7 +575,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         // CalcCRC in the reply must equal the CRC of the image after the first
                         // 8192 bytes were dropped.
-                        MIDALORVersion2.VerifyBootloaderResponse verificationResponse = endBootloaderUpdateResponse.Data.ToStrucure<MIDALORVersion2.VerifyBootloaderResponse>();
+                        MIDALORVersion2.VerifyBootloaderResponse verificationResponse = endBootloaderUpdateResponse.Data.ToStructure<MIDALORVersion2.VerifyBootloaderResponse>();
 
                         if (verificationResponse.CalcCRC == binaryCRC)
                         {
@@ -706,7 +706,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         // The controller's CalcCRC must match the CRC of the image after the
                         // skipped 8192 bytes.
-                        MIDALORVersion3.VerifyBootloaderResponse verificationResponse = endBootloaderUpdateResponse.Data.ToStrucure<MIDALORVersion3.VerifyBootloaderResponse>();
+                        MIDALORVersion3.VerifyBootloaderResponse verificationResponse = endBootloaderUpdateResponse.Data.ToStructure<MIDALORVersion3.VerifyBootloaderResponse>();
 
                         if (verificationResponse.CalcCRC == binaryCRC)
                         {
