@@ -184,13 +184,13 @@ namespace CalneRen.DomainModels
             {
                 case ChipType.ATSAMD21J16:
                 case ChipType.ATSAMD21E16:
-                    extBootloaderFuseHEXFilePath = _fileService.ProgramATSAMED51JFusesHexFilePath;
-                    intBootloaderFuseHEXFilePath = _fileService.CompleteATSAMED51JFusesHexFilePath;
+                    extBootloaderFuseHEXFilePath = _fileService.ProgramATSAMD21FusesHexFilePath;
+                    intBootloaderFuseHEXFilePath = _fileService.CompleteATSAMD21FusesHexFilePath;
                     break;
                 case ChipType.ATSAME54P20A:
                 case ChipType.ATSAME54P19A:
-                    extBootloaderFuseHEXFilePath = _fileService.ProgramATSMAE54PFusesHexFilePath;
-                    intBootloaderFuseHEXFilePath = _fileService.CompleteATSMAE54PFusesHexFilePath;
+                    extBootloaderFuseHEXFilePath = _fileService.ProgramATSAME54PFusesHexFilePath;
+                    intBootloaderFuseHEXFilePath = _fileService.CompleteATSAME54PFusesHexFilePath;
                     break;
                 default:
                     throw new Exception("Could find selected chips fuse files");

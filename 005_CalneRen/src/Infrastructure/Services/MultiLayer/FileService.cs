@@ -21,10 +21,10 @@ public class FileService
     /// Stays null until LoadRequiredFiles has run.
     /// </summary>
     public BinariesManifestDefinition BinariesManifest { get; private set; }
-    public string ProgramATSMAE54PFusesHexFilePath => Path.Combine(_fuseFolder, "SetMainBoardFusesToProgram.hex");
-    public string CompleteATSMAE54PFusesHexFilePath => Path.Combine(_fuseFolder, "SetMainBoardFusesComplete.hex");
-    public string ProgramATSAMED51JFusesHexFilePath => Path.Combine(_fuseFolder, "SetAuxiliaryBoardFusesToProgram.hex");
-    public string CompleteATSAMED51JFusesHexFilePath => Path.Combine(_fuseFolder, "SetAuxiliaryBoardFusesComplete.hex");
+    public string ProgramATSAME54PFusesHexFilePath => Path.Combine(_fuseFolder, "SetMainBoardFusesToProgram.hex");
+    public string CompleteATSAME54PFusesHexFilePath => Path.Combine(_fuseFolder, "SetMainBoardFusesComplete.hex");
+    public string ProgramATSAMD21FusesHexFilePath => Path.Combine(_fuseFolder, "SetAuxiliaryBoardFusesToProgram.hex");
+    public string CompleteATSAMD21FusesHexFilePath => Path.Combine(_fuseFolder, "SetAuxiliaryBoardFusesComplete.hex");
     public string UserGuideFilePath => Path.Combine(_referenceFolder, "UserGuide.pdf");
     /// <summary>
     /// Only builds paths here. Nothing is read or checked for existence until a load or open method
