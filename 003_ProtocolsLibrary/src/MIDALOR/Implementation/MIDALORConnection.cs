@@ -14,7 +14,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
         #region Private Fields
         private readonly List<ISerialPort> _serialPorts;
 
-        private readonly int _BAUDRate = 115_200;
+        private readonly int _baudRate = 115_200;
 
         static internal IEnumerable<string> PIDs = new List<string>();
         #endregion
@@ -63,7 +63,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
             {
                 return await SerialOperations.RunIO(async () =>
                 {
-                    var temp = System.Array.Empty<byte>();
+                    var protocolResponse = System.Array.Empty<byte>();
 
                     #region Protocol blind query
                     // The blind query is 62 zero bytes followed by their CRC16, 64 bytes in all,
@@ -72,18 +72,17 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     var emptyCRC = BitConverter.GetBytes(CRCOperations.ComputeCRC16([.. queryPacket]));
                     queryPacket.AddRange(emptyCRC);
 
-                    // Any byte array returned is kept in temp, and the length checks further down
-                    // test this first reply rather than the ID reply.
-                    temp = await SerialOperations.SendReceive(Port, [.. queryPacket], PacketTimeout);
+                    // Any byte array returned is kept in protocolResponse, and the length checks
+                    // further down test this first reply rather than the ID reply.
+                    protocolResponse = await SerialOperations.SendReceive(Port, [.. queryPacket], PacketTimeout);
                     
-                    if (temp.Length == 64)
+                    if (protocolResponse.Length == 64)
                     {
-                        var tempList = temp.ToList();
                         // The last two bytes carry the CRC16 of the first 62, read in the
                         // machine's byte order by BitConverter.
-                        var protocolIsValid = BitConverter.ToUInt16([.. tempList.Skip(62).Take(2)]) == CRCOperations.ComputeCRC16([.. tempList.Take(62)]);
+                        var protocolIsValid = BitConverter.ToUInt16([.. protocolResponse.Skip(62).Take(2)]) == CRCOperations.ComputeCRC16([.. protocolResponse.Take(62)]);
                         if (protocolIsValid)
-                            ProtocolVersion = tempList.Skip(1).Take(1).Single();
+                            ProtocolVersion = protocolResponse.Skip(1).Take(1).Single();
                         else
                             throw new Exception("Protocol version packet response CRC did not match");
                     }
@@ -103,18 +102,18 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         var idPacket = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(Port, identificationPacket.ToBytes(), PacketTimeout);
 
-                        var IDResponse = idPacket.Data.ToStructure<MIDALORVersion2.IDResponse>();
+                        var idResponse = idPacket.Data.ToStructure<MIDALORVersion2.IDResponse>();
 
-                        if (temp.Length == 64)
+                        if (protocolResponse.Length == 64)
                         {
-                            ModelFullName = IDResponse.ModelIDString.ToNullTerminatedString();
-                            FirmwareVersion = (IDResponse.AppModelMajorVersion, IDResponse.AppModelMinorVersion);
-                            FirmwareHardwareID = IDResponse.AppFirmwareHardwareID;
-                            FirmwareModelID = IDResponse.AppModelID;
-                            BootloaderVersion = (IDResponse.BootloaderFirmwareMajorVer, IDResponse.BootloaderFirmwareMinorVer);
-                            BootloaderHardwareID = IDResponse.BootloaderHardwareID ;
-                            BootloaderModelID = IDResponse.BootloaderModelID;
-                            RunningBinaryType = IDResponse.RunningBinaryType;
+                            ModelFullName = idResponse.ModelIDString.ToNullTerminatedString();
+                            FirmwareVersion = (idResponse.AppModelMajorVersion, idResponse.AppModelMinorVersion);
+                            FirmwareHardwareID = idResponse.AppFirmwareHardwareID;
+                            FirmwareModelID = idResponse.AppModelID;
+                            BootloaderVersion = (idResponse.BootloaderFirmwareMajorVer, idResponse.BootloaderFirmwareMinorVer);
+                            BootloaderHardwareID = idResponse.BootloaderHardwareID ;
+                            BootloaderModelID = idResponse.BootloaderModelID;
+                            RunningBinaryType = idResponse.RunningBinaryType;
                         }
                         else
                             throw new Exception("Full packet not received or no packet at all");
@@ -133,17 +132,17 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         var idPacket = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(Port, identificationPacket.ToBytes(), PacketTimeout);
 
-                        if (temp.Length == 64)
+                        if (protocolResponse.Length == 64)
                         {
-                            var IDResponse = idPacket.Data.ToStructure<MIDALORVersion3.IDResponse>();
-                            ModelFullName = IDResponse.ModelIDString.ToNullTerminatedString();
-                            FirmwareVersion = (IDResponse.AppModelMajorVersion, IDResponse.AppModelMinorVersion);
-                            FirmwareHardwareID = IDResponse.AppFirmwareHardwareID;
-                            FirmwareModelID = IDResponse.AppModelID;
-                            BootloaderVersion = (IDResponse.BootloaderFirmwareMajorVer, IDResponse.BootloaderFirmwareMinorVer);
-                            BootloaderHardwareID = IDResponse.BootloaderHardwareID;
-                            BootloaderModelID = IDResponse.BootloaderModelID;
-                            RunningBinaryType = IDResponse.RunningBinaryType;
+                            var idResponse = idPacket.Data.ToStructure<MIDALORVersion3.IDResponse>();
+                            ModelFullName = idResponse.ModelIDString.ToNullTerminatedString();
+                            FirmwareVersion = (idResponse.AppModelMajorVersion, idResponse.AppModelMinorVersion);
+                            FirmwareHardwareID = idResponse.AppFirmwareHardwareID;
+                            FirmwareModelID = idResponse.AppModelID;
+                            BootloaderVersion = (idResponse.BootloaderFirmwareMajorVer, idResponse.BootloaderFirmwareMinorVer);
+                            BootloaderHardwareID = idResponse.BootloaderHardwareID;
+                            BootloaderModelID = idResponse.BootloaderModelID;
+                            RunningBinaryType = idResponse.RunningBinaryType;
                         }
                         else
                             throw new Exception("Full packet not received or no packet at all");
@@ -187,7 +186,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         // Ports are collected in PIDs order, and the first one found becomes the
                         // active Port.
                         foreach (var device in PIDs)
-                            _serialPorts.AddRange(SerialOperations.GetSerialPorts(device, _BAUDRate));
+                            _serialPorts.AddRange(SerialOperations.GetSerialPorts(device, _baudRate));
                         Port = _serialPorts.FirstOrDefault();
                     }
                     catch { }

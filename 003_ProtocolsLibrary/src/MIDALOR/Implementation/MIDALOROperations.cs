@@ -452,7 +452,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     if (connection.ProtocolVersion == 2)
                     {
-                        MIDALORVersion2.Packet writeBootloaderloaderDefPacket = new MIDALORVersion2.Packet
+                        MIDALORVersion2.Packet writeBootloaderDefPacket = new MIDALORVersion2.Packet
                         {
                             PacketType = PacketType.WriteBootloaderDef,
                             ProtocolVersion = 2,
@@ -474,19 +474,19 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         // copied into the packet.
                         bootloaderHeader.HeaderCRC = CRCOperations.ComputeCRC16((bootloaderHeader.ToBytes()).Take(14).ToArray());
 
-                        bootloaderHeader.ToBytes().CopyTo(writeBootloaderloaderDefPacket.Data, 0);
+                        bootloaderHeader.ToBytes().CopyTo(writeBootloaderDefPacket.Data, 0);
 
                         // The packet CRC covers the first 62 bytes and is set after Data holds the
                         // header.
-                        writeBootloaderloaderDefPacket.CRC = CRCOperations.ComputeCRC16(writeBootloaderloaderDefPacket.ToBytes().Take(62).ToArray());
+                        writeBootloaderDefPacket.CRC = CRCOperations.ComputeCRC16(writeBootloaderDefPacket.ToBytes().Take(62).ToArray());
 
                         progressReporter?.Report("Writing Header", 3);
 
-                        MIDALORVersion2.Packet headerResponse = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(connection.Port, writeBootloaderloaderDefPacket.ToBytes(), MIDALORConnection.PacketTimeout);
+                        MIDALORVersion2.Packet headerResponse = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(connection.Port, writeBootloaderDefPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
                         // The controller echoes the header packet. A CRC that differs from the one
                         // sent means the header was not accepted.
-                        if (headerResponse.CRC != writeBootloaderloaderDefPacket.CRC)
+                        if (headerResponse.CRC != writeBootloaderDefPacket.CRC)
                         {
                             throw new Exception("Header sent did not match header received");
                         }
@@ -591,7 +591,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     {
                         // The version 3 path follows the same order as version 2: header, begin
                         // update, chunks, end update with CRC check.
-                        MIDALORVersion3.Packet writeBootloaderloaderDefPacket = new MIDALORVersion3.Packet
+                        MIDALORVersion3.Packet writeBootloaderDefPacket = new MIDALORVersion3.Packet
                         {
                             PacketType = PacketType.WriteBootloaderDef,
                             ProtocolVersion = 3,
@@ -613,18 +613,18 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         // the header is copied into the packet.
                         bootloaderHeader.HeaderCRC = CRCOperations.ComputeCRC16((bootloaderHeader.ToBytes()).Take(14).ToArray());
 
-                        bootloaderHeader.ToBytes().CopyTo(writeBootloaderloaderDefPacket.Data, 0);
+                        bootloaderHeader.ToBytes().CopyTo(writeBootloaderDefPacket.Data, 0);
 
                         // The packet CRC covers the first 62 bytes and is set after Data is
                         // filled.
-                        writeBootloaderloaderDefPacket.CRC = CRCOperations.ComputeCRC16(writeBootloaderloaderDefPacket.ToBytes().Take(62).ToArray());
+                        writeBootloaderDefPacket.CRC = CRCOperations.ComputeCRC16(writeBootloaderDefPacket.ToBytes().Take(62).ToArray());
 
                         progressReporter?.Report("Writing Header", 3);
 
-                        MIDALORVersion3.Packet headerResponse = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port, writeBootloaderloaderDefPacket.ToBytes(), MIDALORConnection.PacketTimeout);
+                        MIDALORVersion3.Packet headerResponse = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port, writeBootloaderDefPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
                         // Echo check: the reply must carry the same CRC as the header packet sent.
-                        if (headerResponse.CRC != writeBootloaderloaderDefPacket.CRC)
+                        if (headerResponse.CRC != writeBootloaderDefPacket.CRC)
                         {
                             throw new Exception("Header sent did not match header received");
                         }
@@ -648,12 +648,12 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         progressReporter?.Report("Writing Binary to Flash", 5);
 
-                        int lastPacketSize = flashSize / binaryBytesPerPacket;
-                        int totalPackets = binaryBytesPerPacket;
+                        int totalPackets = flashSize / binaryBytesPerPacket;
+                        int lastPacketSize = binaryBytesPerPacket;
                         if ((flashSize % binaryBytesPerPacket) > 0)
                         {
-                            totalPackets = Convert.ToInt32(flashSize % binaryBytesPerPacket);
-                            lastPacketSize += 1;
+                            lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                            totalPackets += 1;
                         }
 
                         MIDALORVersion3.Packet writeToFlashPacket = new MIDALORVersion3.Packet
@@ -663,7 +663,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             CRC = 0
                         };
 
-                        for (int packetNumber = 1; packetNumber <= lastPacketSize; packetNumber++)
+                        for (int packetNumber = 1; packetNumber <= totalPackets; packetNumber++)
                         {
                             // Clears the reused packet to 0xFF before each chunk.
                             Array.Fill<byte>(writeToFlashPacket.Data, 0xFF);
@@ -676,9 +676,9 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             writeToFlashPacket.Data[3] = flashAddress[3];
                             writeToFlashPacket.Data[4] = Convert.ToByte(binaryBytesPerPacket);
 
-                            if (packetNumber == lastPacketSize)
+                            if (packetNumber == totalPackets)
                             {
-                                Buffer.BlockCopy(binaryBytes, binaryBytesPerPacket * (packetNumber - 1), writeToFlashPacket.Data, 5, totalPackets);
+                                Buffer.BlockCopy(binaryBytes, binaryBytesPerPacket * (packetNumber - 1), writeToFlashPacket.Data, 5, lastPacketSize);
                             }
                             else
                             {
@@ -710,7 +710,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (verificationResponse.CalcCRC == binaryCRC)
                         {
-                            progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(lastPacketSize));
+                            progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
                         }
                         else
                         {
@@ -737,15 +737,15 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
             try
             {
-                bool successFullyRequeriedPorts = await connection.RequeryPorts(isBlocking);
-                bool successFullyConnected = false;
-                if (successFullyRequeriedPorts)
+                bool successfullyRequeriedPorts = await connection.RequeryPorts(isBlocking);
+                bool successfullyConnected = false;
+                if (successfullyRequeriedPorts)
                 {
-                    successFullyConnected = await connection.GetConnectionInfoAsync(isBlocking);
+                    successfullyConnected = await connection.GetConnectionInfoAsync(isBlocking);
                 }
-                // The non-short-circuit & is enough here, since successFullyConnected stays false
+                // The non-short-circuit & is enough here, since successfullyConnected stays false
                 // whenever the port query failed.
-                connection.IsValid = successFullyRequeriedPorts & successFullyConnected;
+                connection.IsValid = successfullyRequeriedPorts & successfullyConnected;
             }
             catch
             {
