@@ -49,9 +49,7 @@ namespace SerialLibrary
                 // the action never sees another caller's open port.
                 port?.Open();
 
-                var returning = await action();
-
-                return returning;
+                return await action();
 
             }
             catch
@@ -160,8 +158,7 @@ namespace SerialLibrary
                             // DeviceID of a Win32_SerialPort is the port name passed to
                             // SerialPort.
                             var portName = port["DeviceID"].ToString() ?? string.Empty;
-                            var port_inst = new SerialPortWrapper(portName, baudRate);
-                            ports.Add(port_inst);
+                            ports.Add(new SerialPortWrapper(portName, baudRate));
                         }
                     }
 

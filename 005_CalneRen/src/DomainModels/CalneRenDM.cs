@@ -106,11 +106,10 @@ namespace CalneRen.DomainModels
         public async Task WriteFirmware(FirmwareBinaryDefinition firmwareBinary, ProgressReporter progressReporter)
         {
             var firmwareBytes = _fileService.OpenFirmware(firmwareBinary.FileName);
-            var CRC = firmwareBinary.CRC;
 
             // The manifest CRC must equal the CRC16 of the file bytes, so nothing is written to
             // the device on a mismatch.
-            if (CRC == CRCOperations.ComputeCRC16(firmwareBytes))
+            if (firmwareBinary.CRC == CRCOperations.ComputeCRC16(firmwareBytes))
             {
                 await _MIDALORLibrary.Operations.UpdateFirmware(firmwareBytes, progressReporter);
             }
@@ -134,9 +133,8 @@ namespace CalneRen.DomainModels
         public async Task WriteBootloader(BootloaderBinaryDefinition bootloaderBinary, ProgressReporter progressReporter)
         {
             var bootloaderBytes = _fileService.OpenBootloader(bootloaderBinary.FileName);
-            var CRC = bootloaderBinary.CRC;
 
-            if (CRC == CRCOperations.ComputeCRC16(bootloaderBytes))
+            if (bootloaderBinary.CRC == CRCOperations.ComputeCRC16(bootloaderBytes))
             {
                 await _MIDALORLibrary.Operations.UpdateBootloader(bootloaderBytes, progressReporter);
             }

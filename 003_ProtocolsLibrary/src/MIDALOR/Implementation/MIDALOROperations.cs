@@ -263,7 +263,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                 int estimatedTotalReportingPackets = 10 + (flashSize / binaryBytesPerPacket) + 2;
                 if (progressReporter != null)
                 {
-                    progressReporter.Total = Convert.ToDouble(estimatedTotalReportingPackets);
+                    progressReporter.Total = estimatedTotalReportingPackets;
                 }
 
                 progressReporter?.Report("Starting Write", 0);
@@ -289,7 +289,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     // The header CRC covers only its first 14 bytes, so it must be computed before
                     // being stored into the header. Otherwise it would include itself.
-                    firmwareHeader.HeaderCRC = CRCOperations.ComputeCRC16((firmwareHeader.ToBytes()).Take(14).ToArray());
+                    firmwareHeader.HeaderCRC = CRCOperations.ComputeCRC16(firmwareHeader.ToBytes().Take(14).ToArray());
 
                     firmwareHeader.ToBytes().CopyTo(firmwareHeaderPacket.Data, 0);
 
@@ -336,7 +336,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     int lastPacketSize = binaryBytesPerPacket;
                     if ((flashSize % binaryBytesPerPacket) > 0)
                     {
-                        lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                        lastPacketSize = flashSize % binaryBytesPerPacket;
                         totalPackets += 1;
                     }
 
@@ -387,7 +387,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         progressReporter?.Report("Writing Binary to Flash", 7 + packetNumber);
                     }
 
-                    progressReporter?.Report("Verifying Firmware", 8 + Convert.ToDouble(totalPackets));
+                    progressReporter?.Report("Verifying Firmware", 8 + totalPackets);
 
                     MIDALORVersion2.Packet verifyAppPacket = new MIDALORVersion2.Packet
                     {
@@ -404,7 +404,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     if (verificationResponse.CalcCRC == binaryCRC)
                     {
-                        progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                        progressReporter?.Report("Flash Complete", 9 + totalPackets);
                     }
                     else
                     {
@@ -445,7 +445,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     int estimatedTotalReportingPackets = 8 + (flashSize / binaryBytesPerPacket) + 1;
                     if (progressReporter != null)
                     {
-                        progressReporter.Total = Convert.ToDouble(estimatedTotalReportingPackets);
+                        progressReporter.Total = estimatedTotalReportingPackets;
                     }
 
                     progressReporter?.Report("Starting Write", 0);
@@ -472,7 +472,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         // The header CRC covers its first 14 bytes and is set before the header is
                         // copied into the packet.
-                        bootloaderHeader.HeaderCRC = CRCOperations.ComputeCRC16((bootloaderHeader.ToBytes()).Take(14).ToArray());
+                        bootloaderHeader.HeaderCRC = CRCOperations.ComputeCRC16(bootloaderHeader.ToBytes().Take(14).ToArray());
 
                         bootloaderHeader.ToBytes().CopyTo(writeBootloaderDefPacket.Data, 0);
 
@@ -518,7 +518,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         int lastPacketSize = binaryBytesPerPacket;
                         if ((flashSize % binaryBytesPerPacket) > 0)
                         {
-                            lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                            lastPacketSize = flashSize % binaryBytesPerPacket;
                             totalPackets += 1;
                         }
 
@@ -557,7 +557,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                             await SerialOperations.Send(connection.Port, writeToFlashPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                            progressReporter?.Report("Writing binary to flash", 6 + Convert.ToDouble(packetNumber));
+                            progressReporter?.Report("Writing binary to flash", 6 + packetNumber);
                         }
 
                         // Ending the update makes the controller return its computed CRC of the
@@ -579,7 +579,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (verificationResponse.CalcCRC == binaryCRC)
                         {
-                            progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                            progressReporter?.Report("Flash Complete", 9 + totalPackets);
                         }
                         else
                         {
@@ -611,7 +611,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         // The header CRC covers the first 14 header bytes and is computed before
                         // the header is copied into the packet.
-                        bootloaderHeader.HeaderCRC = CRCOperations.ComputeCRC16((bootloaderHeader.ToBytes()).Take(14).ToArray());
+                        bootloaderHeader.HeaderCRC = CRCOperations.ComputeCRC16(bootloaderHeader.ToBytes().Take(14).ToArray());
 
                         bootloaderHeader.ToBytes().CopyTo(writeBootloaderDefPacket.Data, 0);
 
@@ -652,7 +652,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         int lastPacketSize = binaryBytesPerPacket;
                         if ((flashSize % binaryBytesPerPacket) > 0)
                         {
-                            lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                            lastPacketSize = flashSize % binaryBytesPerPacket;
                             totalPackets += 1;
                         }
 
@@ -690,7 +690,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                             await SerialOperations.Send(connection.Port, writeToFlashPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                            progressReporter?.Report("Writing binary to flash", 6 + Convert.ToDouble(packetNumber));
+                            progressReporter?.Report("Writing binary to flash", 6 + packetNumber);
                         }
 
                         MIDALORVersion3.Packet endBootloaderUpdatePacket = new MIDALORVersion3.Packet
@@ -710,7 +710,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (verificationResponse.CalcCRC == binaryCRC)
                         {
-                            progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                            progressReporter?.Report("Flash Complete", 9 + totalPackets);
                         }
                         else
                         {
