@@ -123,10 +123,10 @@ namespace CalneRenCLI
             switch (args[0])
             {
                 case "-h" or "--help":
-                    return take(args, 1, new CommandLineRequest(Operation.Help), out request, ref error);
+                    return Take(args, 1, new CommandLineRequest(Operation.Help), out request, ref error);
 
                 case "--get-connection":
-                    return take(args, 1, new CommandLineRequest(Operation.GetConnection), out request, ref error);
+                    return Take(args, 1, new CommandLineRequest(Operation.GetConnection), out request, ref error);
 
                 case "--segger" or "--erase":
                     // --segger and --erase share the same shape: the option followed by exactly
@@ -146,7 +146,7 @@ namespace CalneRenCLI
                     // Both options are already known to be one of these two, so anything that is
                     // not --segger is --erase.
                     Operation operation = args[0] == "--segger" ? Operation.Segger : Operation.Erase;
-                    return take(args, 2, new CommandLineRequest(Operation: operation, Board: board), out request, ref error);
+                    return Take(args, 2, new CommandLineRequest(Operation: operation, Board: board), out request, ref error);
 
                 case "--usb":
                     // The sub-word is matched exactly and case-sensitively, so "Firmware" is
@@ -161,9 +161,9 @@ namespace CalneRenCLI
                     // The path is optional. With "--usb firmware" alone, two arguments are
                     // consumed and BinaryPath stays empty, which later means "update to latest".
                     string path = args.Length > 2 ? args[2] : string.Empty;
-                    // The count passed to take follows whether a path was given. For example,
+                    // The count passed to Take follows whether a path was given. For example,
                     // "--usb firmware a.bin b" consumes 3 and rejects 'b'.
-                    return take(args, args.Length > 2 ? 3 : 2, new CommandLineRequest(Operation: usb, BinaryPath: path), out request, ref error);
+                    return Take(args, args.Length > 2 ? 3 : 2, new CommandLineRequest(Operation: usb, BinaryPath: path), out request, ref error);
 
                 default:
                     error = $"unrecognized option '{args[0]}'";
@@ -172,7 +172,7 @@ namespace CalneRenCLI
         }
 
         /// <summary>Accepts the request only if exactly <paramref name="count"/> arguments were consumed.</summary>
-        private static bool take(
+        private static bool Take(
             string[] args,
             int count,
             CommandLineRequest parsed,

@@ -313,7 +313,7 @@ public class CalneRenVM : BaseVM
 
         // Connection data is loaded asynchronously here. Its UI-thread posts run only after the
         // constructor finishes, so the collections created below exist by then.
-        InitalizeAsync();
+        InitializeAsync();
         FirmwareVMs = new();
         BootloaderVMs = new();
 
@@ -370,12 +370,12 @@ public class CalneRenVM : BaseVM
 
         // A configuration change clears HasWarned. The next start then gets one grace run for the
         // new configuration under the rule in the constructor above.
-        _domainEventService.Register<PreferredConfigurationUpdateDE>((PreferredConfigurationUpdateDE PreferredConfigurationUpdateDE) =>
+        _domainEventService.Register<PreferredConfigurationUpdateDE>((PreferredConfigurationUpdateDE preferredConfigurationUpdateDE) =>
         {
-            if (PreferredConfigurationUpdateDE.Source == _model.PermissionsDM)
+            if (preferredConfigurationUpdateDE.Source == _model.PermissionsDM)
             {
                 _model.PreferencesDM.HasWarned = false;
-                _model.PreferencesDM.CurrentConfiguration = PreferredConfigurationUpdateDE.New;
+                _model.PreferencesDM.CurrentConfiguration = preferredConfigurationUpdateDE.New;
             }
         });
     }
@@ -389,7 +389,7 @@ public class CalneRenVM : BaseVM
         _usbActionGUIDs.ForEach(SerialOperations.UnregisterSerialEvent);
     }
 
-    async void InitalizeAsync()
+    async void InitializeAsync()
     {
         await SetConnectionData();
     }
@@ -430,12 +430,12 @@ public class CalneRenVM : BaseVM
         _uiContext?.Post(_ =>
         {
             BootloaderVMs.Clear();
-            foreach (var BootloaderBinaryVM in _fileService.BinariesManifest.BootloaderBinaries
+            foreach (var bootloaderBinaryVM in _fileService.BinariesManifest.BootloaderBinaries
                 .Where(bootloader => bootloader.HardwareID == connectionData.BootloaderHardwareID)
                 .Where(bootloader => bootloader.ModelID == connectionData.BootloaderModelID)
                 .Select(bootloaderBinary => new BootloaderBinaryVM(bootloaderBinary)))
             {
-                BootloaderVMs.Add(BootloaderBinaryVM);
+                BootloaderVMs.Add(bootloaderBinaryVM);
             }
         }, null);
     }
@@ -527,7 +527,7 @@ public class CalneRenVM : BaseVM
             IsOperationInProgress = true;
             // The latest image is fetched before the warning is shown. A failed lookup therefore
             // reports an error without prompting.
-            FirmwareBinaryDefinition model = await _model.GetLatestFirmware();
+            FirmwareBinaryDefinition firmware = await _model.GetLatestFirmware();
 
             if (ConfigurationMode == Models.Configuration.Release)
             {
@@ -537,7 +537,7 @@ public class CalneRenVM : BaseVM
                 }
             }
 
-            await _model.WriteFirmware(model, progressReporter);
+            await _model.WriteFirmware(firmware, progressReporter);
         }
         catch (Exception ex)
         {
@@ -631,7 +631,7 @@ public class CalneRenVM : BaseVM
         {
             IsOperationInProgress = true;
 
-            BootloaderBinaryDefinition firmware = await _model.GetLatestBootloader();
+            BootloaderBinaryDefinition bootloader = await _model.GetLatestBootloader();
 
             if (ConfigurationMode == Models.Configuration.Release)
             {
@@ -641,7 +641,7 @@ public class CalneRenVM : BaseVM
                 }
             }
 
-            await _model.WriteBootloader(firmware, progressReporter);
+            await _model.WriteBootloader(bootloader, progressReporter);
         }
         catch (Exception ex)
         {
@@ -798,10 +798,10 @@ public class CalneRenVM : BaseVM
                 // It matches the bootloader model ID with the firmware hardware ID.
                 MIDALORConnectionData connectionData = await _model.GetConnectionData();
                 BootloaderBinaryDefinition bootloader = _fileService.BinariesManifest.BootloaderBinaries
-                    .Where(firmware => firmware.ModelID == connectionData.BootloaderModelID)
-                    .Where(firmware => firmware.HardwareID == connectionData.FirmwareHardwareID)
-                    .OrderByDescending(firmware => firmware.Version.Item1)
-                    .ThenByDescending(firmware => firmware.Version.Item2)
+                    .Where(bootloader => bootloader.ModelID == connectionData.BootloaderModelID)
+                    .Where(bootloader => bootloader.HardwareID == connectionData.FirmwareHardwareID)
+                    .OrderByDescending(bootloader => bootloader.Version.Item1)
+                    .ThenByDescending(bootloader => bootloader.Version.Item2)
                     .First();
                 await _model.WriteBootloader(bootloader, progressReporter);
 

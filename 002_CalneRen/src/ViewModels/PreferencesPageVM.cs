@@ -40,9 +40,9 @@ public class PreferencesPageVM : BaseVM
         CloseWindowCommand = new RelayCommand(_ => { CloseWindow(); });
         // Other changes to the mode reach the view only through this event, and only when they
         // come from this screen's own domain model.
-        _domainEventService.Register((AppModeUpdateDE isDarkModeUpdateDE) =>
+        _domainEventService.Register((AppModeUpdateDE appModeUpdateDE) =>
         {
-            if (isDarkModeUpdateDE.Source == _preferencesDM)
+            if (appModeUpdateDE.Source == _preferencesDM)
             {
                 OnPropertyChanged(nameof(CurrentMode));
             }

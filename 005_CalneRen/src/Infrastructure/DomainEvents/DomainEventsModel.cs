@@ -59,11 +59,11 @@ public class PreferredConfigurationUpdateDE : IDomainEvent<PermissionsDM>
     public Configuration New { get; }
     public Configuration Old { get; }
 
-    public PreferredConfigurationUpdateDE(PermissionsDM preferencesDM, Configuration newBoolean, Configuration oldBoolean)
+    public PreferredConfigurationUpdateDE(PermissionsDM permissionsDM, Configuration newConfiguration, Configuration oldConfiguration)
     {
-        Source = preferencesDM;
-        New = newBoolean;
-        Old = oldBoolean;
+        Source = permissionsDM;
+        New = newConfiguration;
+        Old = oldConfiguration;
     }
 }
 
